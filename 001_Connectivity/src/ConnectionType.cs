@@ -1,0 +1,11 @@
+namespace Connectivity
+{
+    public enum ConnectionType
+    {
+        None,
+        Tcp,
+        Udp,
+        Http,
+        Server
+    }
+}

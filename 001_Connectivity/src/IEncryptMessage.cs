@@ -1,0 +1,7 @@
+namespace Connectivity
+{
+    public interface IEncryptMessage
+    {
+        byte[] Message { get; set; }
+    }
+}
