@@ -100,7 +100,7 @@ namespace Connectivity.General
 
             if (obj.MessageType == MessageType.CheckConnection && !obj.ReadBool(MessageHeader.Response))
             {
-                SendWithoutAnswer(MessageType.CheckConnection, -1, true);
+                SendWithoutAnswer(MessageType.CheckConnection, obj.ReadInt(MessageHeader.Id), true);
                 return;
             }
 
@@ -129,9 +129,10 @@ namespace Connectivity.General
             int id = GetMessageId(message);
             message.Add(MessageHeader.Response, isResponse);
 
+            Task<IMessageForm> response = GetResponseMessage(id, longWait);
             bool res = await transfer.Write(message);
             return res ?
-                await GetResponseMessage(id, longWait) :
+                await response :
                 null;
         }
 

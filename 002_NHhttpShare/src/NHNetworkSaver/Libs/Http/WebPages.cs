@@ -191,7 +191,7 @@ namespace NHNetworkSaver.Libs.Http
                 foreach (var item in paths)
                 {
                     body_content += "<tr>";
-                    string href_link = "/file/" + Uri.EscapeDataString($"?path={item.Name}");
+                    string href_link = "/ServeFile?path=" + Uri.EscapeDataString(item.Name);
 
                     string link = $"{file_type}<a href='@href'>@name</a>"
                                     .Replace("@href", href_link).Replace("@name", item.Name ?? "");
@@ -206,7 +206,7 @@ namespace NHNetworkSaver.Libs.Http
             string mime = MimeType.Get(Path.GetExtension(path));//.mp4
             path +=".live";
             bool type = mime.StartsWith("audio") || mime.StartsWith("video");
-            return System.IO.File.Exists(path) && type ? $"<a href='/live/?path={Uri.EscapeDataString(href)}'>Play-Live</a>-" : "";
+            return System.IO.File.Exists(path) && type ? $"<a href='/ServeLive?path={Uri.EscapeDataString(href)}'>Play-Live</a>-" : "";
             
 
         }

@@ -144,6 +144,8 @@ namespace NHhttpShare.Libs.http
                 try
                 {
                     string methName = ResolvingMethodName(Method);
+                    if (FindLocalStream(response, methName))
+                        return;
                     if (!string.IsNullOrWhiteSpace(methName))
                     {
                         bool pag = SendWebPage(response, identity, methName, Query);

@@ -1,0 +1,10 @@
+using System;
+
+namespace Connectivity.Model
+{
+    [Serializable]
+    public class EncryptMessage : IEncryptMessage
+    {
+        public byte[] Message { get; set; }
+    }
+}
