@@ -28,7 +28,8 @@ namespace Connectivity.General
         {
             ClientDetail = clientDetail;
             this.client = client;
-            CreateTransfer(password);
+            this.password = password;
+            CreateTransfer();
         }
 
         public override bool IsConnected => client.Connected && closed == 0;
@@ -53,7 +54,7 @@ namespace Connectivity.General
                 return false;
             }
 
-            CreateTransfer(password);
+            CreateTransfer();
             StartReading();
             if (SendPairMessage(pairMessage))
                 return true;
@@ -61,7 +62,7 @@ namespace Connectivity.General
             return false;
         }
 
-        private void CreateTransfer(string password)
+        private void CreateTransfer()
         {
             tcpTransfer = new TcpNetworkTransfer(client.GetStream(), password);
             tcpTransfer.OnMessage += Transfer_OnMessage;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Threading.Tasks;
 using Connectivity.Model;
 
@@ -43,8 +44,9 @@ namespace Connectivity.General
                         if (isClosed) return false;
                         using (MemoryStream ms = PreparePacket(message))
                         {
-                            stream.Write(BitConverter.GetBytes((int)ms.Length), 0, sizeof(int));
-                            ms.CopyTo(stream);
+                            // One write for the length and the packet, so that the packet does not wait for the peer's ack
+                            byte[] packet = BitConverter.GetBytes((int)ms.Length).Concat(ms.ToArray()).ToArray();
+                            stream.Write(packet, 0, packet.Length);
                         }
 
                         return true;
