@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
 using Connectivity;
@@ -182,6 +186,13 @@ namespace Tests
             second.OnRequest += (peer, request) => peer.DownloadStream(request, folder, new CancellationTokenSource());
             try
             {
+                using (UdpClient stranger = new UdpClient())
+                using (MemoryStream packet = new MemoryStream())
+                {
+                    using (DeflateStream deflate = new DeflateStream(packet, CompressionMode.Compress, true))
+                        new BinaryFormatter().Serialize(deflate, new NotAMessage());
+                    stranger.Send(packet.ToArray(), (int)packet.Length, "127.0.0.1", secondPort);
+                }
                 Assert.True(await first.Connect(Pair("carol", "udp")));
                 Assert.Equal("re: hi", (await first.Send("hi", 0, false)).Read(MessageHeader.Message));
                 Assert.Equal(firstPort, sender.Port);
@@ -190,11 +201,34 @@ namespace Tests
                 using (MemoryStream stream = new MemoryStream(data))
                     Assert.True((await first.SendStream(stream, "udp.bin", 10, false, new CancellationTokenSource())).ReadBool(MessageHeader.Done));
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(folder, "udp.bin")));
+                Assert.False(NotAMessage.Built);
             }
             finally
             {
                 first.CloseConnection();
                 second.CloseConnection();
+            }
+        }
+
+        /// <summary>
+        /// Notes whether a reader built it from the bytes of a datagram
+        /// </summary>
+        [Serializable]
+        private class NotAMessage : ISerializable
+        {
+            public static bool Built;
+
+            public NotAMessage()
+            {
+            }
+
+            protected NotAMessage(SerializationInfo info, StreamingContext context)
+            {
+                Built = true;
+            }
+
+            public void GetObjectData(SerializationInfo info, StreamingContext context)
+            {
             }
         }
     }

@@ -13,6 +13,7 @@ using Connectivity.Model;
 using NHhttpShare.Libs;
 using NHhttpShare.Libs.http;
 using NHNetworkSaver;
+using NHNetworkSaver.Libs.Http;
 using Xunit;
 using static Tests.Helpers;
 
@@ -31,6 +32,7 @@ namespace Tests
             Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
             Directory.CreateDirectory("Files/alice-secret");
             File.WriteAllText("Files/alice-secret/my notes.txt", "notes");
+            File.WriteAllText("Files/alice-secret/a=b.txt", "a is b");
             File.WriteAllText("Files/alice-secret/song.mp3", "old song");
             File.WriteAllText("Files/alice-secret/song.mp3.live", "");
             File.WriteAllText("Files/alice-secret/show.mp4", "show");
@@ -51,7 +53,7 @@ namespace Tests
     public class NHNetworkSaverTests : IClassFixture<ProgramFixture>
     {
         private readonly ProgramFixture program;
-        private readonly HttpClient http = new HttpClient();
+        private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(Helpers.Timeout) };
 
         public NHNetworkSaverTests(ProgramFixture program)
         {
@@ -71,6 +73,11 @@ namespace Tests
         {
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/", null)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/", "nobody:none")).StatusCode);
+            for (int restart = 0; restart < 30; restart++)
+            {
+                Assert.True(HttpService.getClass().startListen("", program.HttpPort.ToString(), new WebPages()));
+                Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/", null)).StatusCode);
+            }
 
             string listing = await (await Get("/")).Content.ReadAsStringAsync();
             Assert.Contains("<a href='/ServeLive?path=show.mp4'>Play-Live</a>", listing);
@@ -85,6 +92,7 @@ namespace Tests
             string listing = await (await Get("/")).Content.ReadAsStringAsync();
             string link = Regex.Match(listing, "href='(/ServeFile[^']*)'>my notes.txt<").Groups[1].Value;
             Assert.Equal("notes", await (await Get(link)).Content.ReadAsStringAsync());
+            Assert.Equal("a is b", await (await Get("/ServeFile?path=a=b.txt")).Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await Get("/ServeFile?path=missing.txt")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Get("/ServeFile?path=..%2F..%2Fhello.txt")).StatusCode);
         }
@@ -121,7 +129,7 @@ namespace Tests
             new Random(3).NextBytes(data);
             MarkerWatchingStream stream = new MarkerWatchingStream(data, "Files/bob-pw/sent.bin.live");
 
-            Assert.True((await client.SendStream(stream, "sent.bin", 11, false, new CancellationTokenSource())).ReadBool(MessageHeader.Done));
+            Assert.True((await client.SendStream(stream, Path.GetFullPath("sent.bin"), 11, false, new CancellationTokenSource())).ReadBool(MessageHeader.Done));
             Assert.True(stream.MarkerSeen);
             WaitUntil(() => !File.Exists("Files/bob-pw/sent.bin.live"));
             Assert.Equal(data, File.ReadAllBytes("Files/bob-pw/sent.bin"));

@@ -46,7 +46,7 @@ namespace Connectivity.General
             }
 
             using (MemoryStream ms = new MemoryStream(plain))
-                return (IMessageForm)new BinaryFormatter().Deserialize(ms);
+                return (IMessageForm)new BinaryFormatter { Binder = new MessageBinder() }.Deserialize(ms);
         }
 
         private static Aes CreateAes(string password)

@@ -15,7 +15,7 @@ namespace Connectivity.General
         public NetworkTransfer(string password)
         {
             Password = password;
-            ReaderFormatter = new BinaryFormatter();
+            ReaderFormatter = new BinaryFormatter { Binder = new MessageBinder() };
         }
 
         public event Action<IMessageForm> OnMessage;

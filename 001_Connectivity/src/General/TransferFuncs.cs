@@ -201,7 +201,7 @@ namespace Connectivity.General
             }
 
             long length = message.ReadLong(MessageHeader.Length);
-            string name = System.IO.Path.Combine(path, message.Read(MessageHeader.FileName) as string ?? "file");
+            string name = System.IO.Path.Combine(path, System.IO.Path.GetFileName(message.Read(MessageHeader.FileName) as string ?? "file"));
             IMessageForm res = null;
             int errorCount = 0;
             DateTime lastTransferUpdate = DateTime.MinValue;
@@ -377,7 +377,7 @@ namespace Connectivity.General
                     DateTime dt = DateTime.Now;
                     IMessageForm res = await Send(messageForm, true);
                     read = CalReadLen(dt, res == null ? 1 : read, minRead, MaxReadSize);
-                    if (isLive)
+                    if (isLive || !message.CanSeek)
                     {
                         if (res == null)
                             errorCount += 15;
@@ -403,7 +403,7 @@ namespace Connectivity.General
                                 message.Position = sendOffset;
                         }
                     }
-                    InvokeTransfer(message.Position, streamLength, read, dt, ref lastTransferUpdate, res, true);
+                    InvokeTransfer(message.CanSeek ? message.Position : 0, streamLength, len, dt, ref lastTransferUpdate, res, true);
                 }
                 catch
                 {

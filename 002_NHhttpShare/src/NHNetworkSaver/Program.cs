@@ -43,7 +43,7 @@ namespace NHNetworkSaver
         {
             string folder = $"Files/{client.PairDetail.Read(MessageHeader.Name)}-{client.PairDetail.Read(MessageHeader.Password)}";
             Directory.CreateDirectory(folder);
-            string liveMarker = Path.Combine(folder, request.Read(MessageHeader.FileName) + ".live");
+            string liveMarker = Path.Combine(folder, Path.GetFileName(request.Read(MessageHeader.FileName) as string ?? "file") + ".live");
             File.Create(liveMarker).Dispose();
             client.DownloadStream(request, folder, new CancellationTokenSource()).ContinueWith(download => File.Delete(liveMarker));
         }

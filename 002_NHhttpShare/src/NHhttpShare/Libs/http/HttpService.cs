@@ -95,6 +95,7 @@ namespace NHhttpShare.Libs.http
                             listener.Stop();
                             token.Cancel();
                             listener = null;
+                            income = null;
                         }
                     return true;
                 }
@@ -109,15 +110,17 @@ namespace NHhttpShare.Libs.http
                     income = null;
             if (income == null)
             {
+                HttpListener incomeListener = listener;
+                CancellationTokenSource incomeToken = token;
                 income = Task.Run(() =>
                   {
                       
-                      while (listener.IsListening)
+                      while (incomeListener.IsListening)
                       {
                           try
                           {
                               //Get the info
-                              HttpListenerContext response = listener.GetContext();
+                              HttpListenerContext response = incomeListener.GetContext();
                               //Get the request
                               HttpListenerRequest request = response.Request;
                               HttpListenerResponse resp = response.Response;
@@ -128,7 +131,7 @@ namespace NHhttpShare.Libs.http
                                   //Send received request to the handling system
                                   HandelRequest(response, request.Url.AbsolutePath, request.Url.Query, identity);
                           }catch { }
-                          if (token.IsCancellationRequested)
+                          if (incomeToken.IsCancellationRequested)
                           {
                               income = null;
                               return;
@@ -217,11 +220,11 @@ namespace NHhttpShare.Libs.http
                 var queries = query.Substring(1).Split('&');
                 for (int i = 0; i < queries.Length; i++)
                 {
-                    string[] tmp = queries[i].Split('=');
+                    string[] tmp = queries[i].Split(new[] { '=' }, 2);
                     if (tmp.Length < 2) continue;
                     else
                     {
-                        keyValues.Add(tmp[0], tmp[1]);
+                        keyValues[tmp[0]] = tmp[1];
                     }
                 }
             }
