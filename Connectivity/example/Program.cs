@@ -28,7 +28,7 @@ namespace Connectivity.Example
                 Console.WriteLine($"Could not pair with {args[0]}:{args[1]}");
                 return 1;
             }
-            client.OnTransferUpdate += (sender, message, kbPerSecond, percentage, isSending) => Console.WriteLine($"{percentage:0.0}% at {kbPerSecond / 1000:0.0} KB/s");
+            client.OnTransferUpdate += (sender, message, bytesPerSecond, percentage, isSending) => Console.WriteLine($"{percentage:0.0}% at {bytesPerSecond / 1000:0.0} KB/s");
 
             int failed = 0;
             for (int i = 4; i < args.Length; i++)

@@ -208,8 +208,8 @@ namespace Connectivity.General
 
             using (System.IO.FileStream fs = new System.IO.FileStream(name, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read))
             {
-                long positon = fs.Length;
-                fs.Position = positon;
+                long position = fs.Length;
+                fs.Position = position;
                 IMessageForm reqform = new MessageForm
                 {
                     MessageType = MessageType.StreamMessage
@@ -220,8 +220,8 @@ namespace Connectivity.General
                 {
                     try
                     {
-                        positon = fs.Length;
-                        reqform.Add(MessageHeader.Offset, positon);
+                        position = fs.Length;
+                        reqform.Add(MessageHeader.Offset, position);
                         DateTime dt = DateTime.Now;
                         res = await Send(reqform, true);
                         if (res == null)
@@ -234,7 +234,7 @@ namespace Connectivity.General
                         if (res.MessageType == MessageType.StreamMessage)
                         {
                             long offset = res.ReadLong(MessageHeader.Offset);
-                            if (offset != positon && length != -1) continue;
+                            if (offset != position && length != -1) continue;
                             byte[] bytes = res.Read(MessageHeader.bytes) as byte[];
                             if (bytes?.Length > 0)
                             {
@@ -269,15 +269,15 @@ namespace Connectivity.General
                 double percentage = 0;
                 if (length > 0)
                     percentage = offset / (double)length * 100;
-                var totalmilisec = DateTime.Now.Subtract(sendTime).TotalMilliseconds;
-                var kb = 1000 / totalmilisec * read;
-                OnTransferUpdate?.Invoke(this, message, kb, percentage, isSending);
+                var totalMilliseconds = DateTime.Now.Subtract(sendTime).TotalMilliseconds;
+                var bytesPerSecond = 1000 / totalMilliseconds * read;
+                OnTransferUpdate?.Invoke(this, message, bytesPerSecond, percentage, isSending);
             });
         }
 
         #endregion
 
-        #region Send Steam
+        #region Send Stream
 
         protected IMessageForm CreateForm(System.IO.Stream message, int id, bool isResponse, string hostName = "", int port = 0)
         {
@@ -418,10 +418,10 @@ namespace Connectivity.General
         protected int CalReadLen(DateTime dt, int read, int minRead, int maxRead)
         {
             if (transfer is UdpNetworkTransfer) return minRead;
-            var totalmilisec = DateTime.Now.Subtract(dt).TotalMilliseconds;
-            double percentage = 900 / totalmilisec;
-            if (percentage > 2) percentage = 2;
-            var value = percentage * read;
+            var totalMilliseconds = DateTime.Now.Subtract(dt).TotalMilliseconds;
+            double factor = 900 / totalMilliseconds;
+            if (factor > 2) factor = 2;
+            var value = factor * read;
             if (value > maxRead) value = maxRead;
             return value < minRead ? minRead : (int)value;
         }
@@ -433,7 +433,7 @@ namespace Connectivity.General
             OnDisconnect?.Invoke(this);
         }
 
-        #region Static Functions
+        #region Addresses
 
         private void SetHostName(IMessageForm messageForm, string hostName, int port)
         {
