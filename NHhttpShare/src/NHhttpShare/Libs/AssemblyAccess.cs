@@ -9,7 +9,7 @@ namespace NHhttpShare.Libs
         {
 
             Assembly asm = Assembly.GetExecutingAssembly();
-            string str = resourceName;
+            string fileName = resourceName;
             //Read from installed
             resourceName = "NHNetworkSaver.Libs.Http.Files." + resourceName;
             
@@ -17,7 +17,7 @@ namespace NHhttpShare.Libs
             if (s == null)
             {
                 //Read from compile
-                resourceName = "NHNetworkSaver.Libs.Http.Files.assets.Picturs." + str;
+                resourceName = "NHNetworkSaver.Libs.Http.Files.assets.Picturs." + fileName;
                 s = asm.GetManifestResourceStream(resourceName);
             }
             return s;

@@ -65,7 +65,7 @@ namespace NHhttpShare.Libs.http
                 try
                 {
                     int _port = int.Parse(sport);
-                    bool s = stopListen();
+                    stopListen();
                     listener = new HttpListener();
                     listener.Prefixes.Add(string.Format("http://*:{0}/", _port));
                     listener.Start();
@@ -120,16 +120,16 @@ namespace NHhttpShare.Libs.http
                           try
                           {
                               //Get the info
-                              HttpListenerContext response = incomeListener.GetContext();
+                              HttpListenerContext context = incomeListener.GetContext();
                               //Get the request
-                              HttpListenerRequest request = response.Request;
-                              HttpListenerResponse resp = response.Response;
-                              HttpListenerBasicIdentity identity = (HttpListenerBasicIdentity)response.User.Identity;
+                              HttpListenerRequest request = context.Request;
+                              HttpListenerResponse resp = context.Response;
+                              HttpListenerBasicIdentity identity = (HttpListenerBasicIdentity)context.User.Identity;
                               if(string.IsNullOrEmpty(identity.Name) && string.IsNullOrEmpty(identity.Password))
                                   ViewReturn.Unauthorized(resp);
                               else
                                   //Send received request to the handling system
-                                  HandelRequest(response, request.Url.AbsolutePath, request.Url.Query, identity);
+                                  HandleRequest(context, request.Url.AbsolutePath, request.Url.Query, identity);
                           }catch { }
                           if (incomeToken.IsCancellationRequested)
                           {
@@ -140,24 +140,23 @@ namespace NHhttpShare.Libs.http
                   });
             }
         }
-        private void HandelRequest(HttpListenerContext response, string Method, string Query, HttpListenerBasicIdentity identity)
+        private void HandleRequest(HttpListenerContext context, string Method, string Query, HttpListenerBasicIdentity identity)
         {
             Task.Run(() =>
             {
                 try
                 {
                     string methName = ResolvingMethodName(Method);
-                    if (FindLocalStream(response, methName))
+                    if (FindLocalStream(context, methName))
                         return;
                     if (!string.IsNullOrWhiteSpace(methName))
                     {
-                        bool pag = SendWebPage(response, identity, methName, Query);
-                        if (pag)
+                        if (SendWebPage(context, identity, methName, Query))
                             return;
                     }
                 }
                 catch { }
-                ViewReturn.NotFound(response.Response);
+                ViewReturn.NotFound(context.Response);
             });
         }
         private string ResolvingMethodName(string Method)
@@ -169,34 +168,31 @@ namespace NHhttpShare.Libs.http
                 methName = methName.Substring(0, methName.Length - 1);
             return methName;
         }
-        private bool FindLocalStream(HttpListenerContext response, string Method)
+        private bool FindLocalStream(HttpListenerContext context, string Method)
         {
-            Stream s;
-            string nameFile = "";
-            string mime = "*/*";
-            nameFile = System.IO.Path.GetFileName(Method);
-            mime = MimeType.Get(System.IO.Path.GetExtension(Method));
-            s = FindLocalFile(Method) ?? AssemblyAccess.getFile(nameFile);
+            string nameFile = System.IO.Path.GetFileName(Method);
+            string mime = MimeType.Get(System.IO.Path.GetExtension(Method));
+            Stream s = FindLocalFile(Method) ?? AssemblyAccess.getFile(nameFile);
             if (s != null)
             {
                 if (mime == "text/html")
                 {
-                    ViewReturn.View(s, response.Response, HttpStatusCode.OK);
+                    ViewReturn.View(s, context.Response, HttpStatusCode.OK);
                 }
                 else
-                    ViewReturn.File(s, nameFile, mime, response);
+                    ViewReturn.File(s, nameFile, mime, context);
                 return true;
             }
             return false;
         }
         private Stream FindLocalFile(string relativePath)
         {
-            string filename = System.IO.Path.Combine(AbsolutePath, relativePath); ;
+            string filename = System.IO.Path.Combine(AbsolutePath, relativePath);
             if (!File.Exists(filename))
                 return null;
             return new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         }
-        private bool SendWebPage(HttpListenerContext response,HttpListenerBasicIdentity identity, string MethName, string Query)
+        private bool SendWebPage(HttpListenerContext context,HttpListenerBasicIdentity identity, string MethName, string Query)
         {
             //try to find MethName at webpages
             MethodInfo meth = pages.GetType().GetMethod(MethName);
@@ -204,9 +200,8 @@ namespace NHhttpShare.Libs.http
                 meth = pages.GetType().GetMethod("Default");
             if (meth != null)//if the method found call it
             {
-                ParameterInfo[] paramInfo;
-                paramInfo = meth.GetParameters();// Get the param list
-                List<object> pars = getParams(Query, paramInfo, response, identity);
+                ParameterInfo[] paramInfo = meth.GetParameters();// Get the param list
+                List<object> pars = getParams(Query, paramInfo, context, identity);
                 meth.Invoke(pages, pars.ToArray());
                 return true;
             }else
@@ -220,20 +215,20 @@ namespace NHhttpShare.Libs.http
                 var queries = query.Substring(1).Split('&');
                 for (int i = 0; i < queries.Length; i++)
                 {
-                    string[] tmp = queries[i].Split(new[] { '=' }, 2);
-                    if (tmp.Length < 2) continue;
+                    string[] pair = queries[i].Split(new[] { '=' }, 2);
+                    if (pair.Length < 2) continue;
                     else
                     {
-                        keyValues[tmp[0]] = tmp[1];
+                        keyValues[pair[0]] = pair[1];
                     }
                 }
             }
             return keyValues;
         }
-        private List<object> getParams(string query,ParameterInfo[] parameters,HttpListenerContext response,HttpListenerBasicIdentity identity)
+        private List<object> getParams(string query,ParameterInfo[] parameters,HttpListenerContext context,HttpListenerBasicIdentity identity)
         {
             var Params = new List<object>();
-            var k = getQueries(query);
+            var queryValues = getQueries(query);
             foreach (ParameterInfo paramInfo in parameters)
             {
                 var type = paramInfo.ParameterType;
@@ -243,7 +238,7 @@ namespace NHhttpShare.Libs.http
                     defValue = null;
                 if (type.Name == typeof(HttpListenerContext).Name)
                 {
-                    Params.Add(response);
+                    Params.Add(context);
                     continue;
                 }
                 else if (type.Name == typeof(HttpListenerBasicIdentity).Name)
@@ -251,9 +246,9 @@ namespace NHhttpShare.Libs.http
                     Params.Add(identity);
                     continue;
                 }
-                var findq = k.FirstOrDefault(m => m.Key == name);
-                if (findq.Key != null)
-                    Params.Add(findq.Value);
+                var found = queryValues.FirstOrDefault(m => m.Key == name);
+                if (found.Key != null)
+                    Params.Add(found.Value);
                 else
                     Params.Add(defValue);
             }
