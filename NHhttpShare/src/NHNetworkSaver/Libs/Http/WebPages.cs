@@ -108,20 +108,20 @@ namespace NHNetworkSaver.Libs.Http
             path = $"{path_dir}/{path}";// Files\test6-123456/test
             string mime = MimeType.Get(Path.GetExtension(path));//.mp4
 
-            bool type = mime.StartsWith("audio") || mime.StartsWith("video");
+            bool isMedia = mime.StartsWith("audio") || mime.StartsWith("video");
 
-            if (type)
+            if (isMedia)
             {
-                string str="";
+                string player;
                if(mime.StartsWith("audio"))
                 {
-                    str = $"<audio id=\"player\" autoplay controls><source src=\"/livefile?path={Uri.EscapeDataString(relative_path)}\" type=\"audio/mp3\"></audio>";
+                    player = $"<audio id=\"player\" autoplay controls><source src=\"/livefile?path={Uri.EscapeDataString(relative_path)}\" type=\"audio/mp3\"></audio>";
                 }
                 else
                 {
-                    str = $"<video id=\"player\" autoplay controls><source src=\"/livefile?path={Uri.EscapeDataString(relative_path)}\" type=\"video/mp4\"></video>";
+                    player = $"<video id=\"player\" autoplay controls><source src=\"/livefile?path={Uri.EscapeDataString(relative_path)}\" type=\"video/mp4\"></video>";
                 }
-                View(str, ctx.Response);
+                View(player, ctx.Response);
                 return;
             }
             NotFound(ctx.Response);
@@ -143,8 +143,8 @@ namespace NHNetworkSaver.Libs.Http
             path = $"{path_dir}/{path}";// Files\test6-123456/test
             string mime = MimeType.Get(Path.GetExtension(path));//.mp4
 
-            bool type = mime.StartsWith("audio") || mime.StartsWith("video");
-            if (type)
+            bool isMedia = mime.StartsWith("audio") || mime.StartsWith("video");
+            if (isMedia)
             {
                 path = GetPathInFolder(path_dir, relative_path);
                 if (path == null)
@@ -205,8 +205,8 @@ namespace NHNetworkSaver.Libs.Http
         {
             string mime = MimeType.Get(Path.GetExtension(path));//.mp4
             path +=".live";
-            bool type = mime.StartsWith("audio") || mime.StartsWith("video");
-            return System.IO.File.Exists(path) && type ? $"<a href='/ServeLive?path={Uri.EscapeDataString(href)}'>Play-Live</a>-" : "";
+            bool isMedia = mime.StartsWith("audio") || mime.StartsWith("video");
+            return System.IO.File.Exists(path) && isMedia ? $"<a href='/ServeLive?path={Uri.EscapeDataString(href)}'>Play-Live</a>-" : "";
             
 
         }
